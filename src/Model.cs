@@ -6,6 +6,12 @@ namespace VikingsPortals
     /// </summary>
     internal enum PortalMode { Public, Private, Group, Guild, Admin }
 
+    /// <summary>
+    /// How carried items restrict teleporting: Strict checks every teleport, Portal follows the
+    /// entered portal, Off allows every item. Public because the config entry exposes it.
+    /// </summary>
+    public enum ItemRule { Strict, Portal, Off }
+
     internal readonly struct PortalFacts
     {
         public PortalFacts(PortalMode mode, string ownerId)

@@ -198,6 +198,8 @@ namespace VikingsPortals
         }
     }
 
+    // Harmony applies the reverse patch below only inside a class that carries [HarmonyPatch].
+    [HarmonyPatch]
     internal static class ZDOMan_ReceiveData
     {
         // The body is replaced at patch time with a copy of

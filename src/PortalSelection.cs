@@ -170,9 +170,9 @@ namespace VikingsPortals
             }
 
             ItemRule rule = VikingsPortalsPlugin.TeleportItemRule.Value;
-            // None checks every teleport; Portal checks only when the source portal forbids some
+            // Strict checks every teleport; Portal checks only when the source portal forbids some
             // items; any other rule allows all items.
-            if ((rule == ItemRule.None
+            if ((rule == ItemRule.Strict
                     || (rule == ItemRule.Portal && !_sourceAllowsAllItems))
                 && !player.IsTeleportable())
             {

@@ -1,0 +1,69 @@
+// Stand-in for ServerSync. One process is one peer here, so synced values stay where they are
+// set; the local user is an admin when the network's admin list holds its id.
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using Splatform;
+
+namespace ServerSync
+{
+    public class ConfigSync
+    {
+        private readonly List<object> m_entries = new List<object>();
+        private object m_lockingEntry;
+
+        public ConfigSync(string name) { Name = name; }
+
+        public string Name { get; }
+        public string DisplayName { get; set; }
+        public string CurrentVersion { get; set; }
+        public string MinimumRequiredVersion { get; set; }
+
+        public bool IsAdmin => ZNet.instance != null && ZNet.instance.m_adminList.Contains(PlatformManager.LocalId());
+
+        public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
+        {
+            var synced = new SyncedConfigEntry<T>(configEntry);
+            m_entries.Add(synced);
+            return synced;
+        }
+
+        public SyncedConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig)
+        {
+            m_lockingEntry = lockingConfig;
+            return AddConfigEntry(lockingConfig);
+        }
+    }
+
+    public class SyncedConfigEntry<T>
+    {
+        public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; }
+
+        public ConfigEntry<T> SourceConfig { get; }
+        public bool SynchronizedConfig { get; set; } = true;
+    }
+
+    public class CustomSyncedValue<T>
+    {
+        private T m_value;
+
+        public CustomSyncedValue(ConfigSync configSync, string identifier, T value = default, int priority = 0)
+        {
+            Identifier = identifier;
+            m_value = value;
+        }
+
+        public string Identifier { get; }
+        public event Action ValueChanged;
+
+        public T Value
+        {
+            get => m_value;
+            set
+            {
+                m_value = value;
+                ValueChanged?.Invoke();
+            }
+        }
+    }
+}

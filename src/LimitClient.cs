@@ -37,14 +37,12 @@ namespace VikingsPortals
             if (!string.Equals(text, _lastText, StringComparison.Ordinal))
             {
                 _lastText = text;
-                // A changed own count means the server has counted our placements, so the
-                // pending ones are dropped.
+                // A risen own count means the server has counted that many of our placements,
+                // so as many pending ones are dropped.
                 int before = _data.TryGetValue(Identity.Local, out var previous) ? previous.count : -1;
                 _data = LimitSync.Read(text);
                 int after = _data.TryGetValue(Identity.Local, out var current) ? current.count : -1;
-                // A count going from absent (-1) to 0 also clears pending, as does any other
-                // change.
-                if (before != after) _pending = 0;
+                if (after > before) _pending = Math.Max(0, _pending - (after - Math.Max(before, 0)));
             }
             int fallback = VikingsPortalsPlugin.LimitPerAccount.Value;
             // Before the server lists this account, only pending placements count against the

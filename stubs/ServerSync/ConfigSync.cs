@@ -1,7 +1,6 @@
 // Stand-in for ServerSync. One process is one peer here, so synced values stay where they are
 // set; the local user is an admin when the network's admin list holds its id.
 using System;
-using System.Collections.Generic;
 using BepInEx.Configuration;
 using Splatform;
 
@@ -9,9 +8,6 @@ namespace ServerSync
 {
     public class ConfigSync
     {
-        private readonly List<object> m_entries = new List<object>();
-        private object m_lockingEntry;
-
         public ConfigSync(string name) { Name = name; }
 
         public string Name { get; }
@@ -21,18 +17,9 @@ namespace ServerSync
 
         public bool IsAdmin => ZNet.instance != null && ZNet.instance.m_adminList.Contains(PlatformManager.LocalId());
 
-        public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
-        {
-            var synced = new SyncedConfigEntry<T>(configEntry);
-            m_entries.Add(synced);
-            return synced;
-        }
+        public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry) => new SyncedConfigEntry<T>(configEntry);
 
-        public SyncedConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig)
-        {
-            m_lockingEntry = lockingConfig;
-            return AddConfigEntry(lockingConfig);
-        }
+        public SyncedConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) => AddConfigEntry(lockingConfig);
     }
 
     public class SyncedConfigEntry<T>

@@ -17,16 +17,13 @@ namespace ServerSync
 
         public bool IsAdmin => ZNet.instance != null && ZNet.instance.m_adminList.Contains(PlatformManager.LocalId());
 
-        public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry) => new SyncedConfigEntry<T>(configEntry);
+        public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry) => new SyncedConfigEntry<T>();
 
         public SyncedConfigEntry<T> AddLockingConfigEntry<T>(ConfigEntry<T> lockingConfig) => AddConfigEntry(lockingConfig);
     }
 
     public class SyncedConfigEntry<T>
     {
-        public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; }
-
-        public ConfigEntry<T> SourceConfig { get; }
         public bool SynchronizedConfig { get; set; } = true;
     }
 

@@ -90,7 +90,6 @@ namespace UnityEngine
         public int width { get; }
         public int height { get; }
         public void SetPixels32(Color32[] colors) => m_pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void Apply() { }
     }
 

@@ -208,7 +208,7 @@ namespace UnityEngine
         internal virtual void Detach() => m_gameObject.m_components.Remove(this);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> m_children = new List<Transform>();
         private Transform m_parent;
@@ -216,7 +216,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Transform parent { get => m_parent; set => SetParent(value); }
-        public int childCount => m_children.Count;
 
         public Vector3 position
         {
@@ -244,8 +243,6 @@ namespace UnityEngine
             rotation = worldRotation;
         }
 
-        public Transform GetChild(int index) => m_children[index];
-
         // A path such as "a/b" walks down one child name at a time.
         public Transform Find(string path)
         {
@@ -257,14 +254,11 @@ namespace UnityEngine
             }
             return found;
         }
-
-        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
     }
 
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class Collider : Component
@@ -314,9 +308,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-        public void StopAllCoroutines() => m_routines.ForEach(r => r.m_done = true);
-
         internal void Wake()
         {
             if (m_awoken) return;
@@ -362,7 +353,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -372,7 +362,6 @@ namespace UnityEngine
         public static void Step(float deltaTime = 0.1f)
         {
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             MonoBehaviour[] live = MonoBehaviour.s_live.ToArray();
             foreach (MonoBehaviour behaviour in live) behaviour.StepStart();

@@ -44,7 +44,6 @@ public class ZDO
         OwnerRevision++;
     }
 
-    public void SetPosition(Vector3 position) { m_position = position; DataRevision++; }
     public void SetRotation(Quaternion rotation) { m_rotation = rotation; DataRevision++; }
     public void SetConnection(ZDOID target) { if (m_connection != target) { m_connection = target; DataRevision++; } }
 
@@ -61,7 +60,6 @@ public class ZDO
     }
 
     public int GetInt(string name, int defaultValue = 0) => m_data.TryGetValue(name, out object v) && v is int i ? i : defaultValue;
-    public long GetLong(string name, long defaultValue = 0L) => m_data.TryGetValue(name, out object v) && v is long l ? l : defaultValue;
     public float GetFloat(string name, float defaultValue = 0f) => m_data.TryGetValue(name, out object v) && v is float f ? f : defaultValue;
     public string GetString(string name, string defaultValue = "") => m_data.TryGetValue(name, out object v) && v is string s ? s : defaultValue;
 }
@@ -84,8 +82,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
@@ -116,7 +112,6 @@ public class ZRpc
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
     public ZRpc m_remote;
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = f;
 
     public void Invoke(string method, params object[] parameters) => m_remote?.Receive(method, parameters);

@@ -154,7 +154,6 @@ public class TeleportWorldTrigger : MonoBehaviour
 public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
-    public string m_topic = "";
     private TextReceiver m_queuedSign;
     private int m_charLimit;
     private bool m_visible;
@@ -168,7 +167,6 @@ public class TextInput : MonoBehaviour
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
         m_queuedSign = sign;
-        m_topic = topic;
         m_charLimit = charLimit;
         m_visible = true;
     }

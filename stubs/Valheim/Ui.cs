@@ -36,18 +36,13 @@ public class Minimap : MonoBehaviour
     public List<PinData> m_pins = new List<PinData>();
     public bool[] m_visibleIconTypes = Enumerable.Repeat(true, Enum.GetValues<PinType>().Length).ToArray();
     private bool m_pinUpdateRequired;
-    public int m_pinRedraws;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    // The pins are redrawn from m_pins and m_visibleIconTypes when a change asks for it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update()
-    {
-        if (!m_pinUpdateRequired) return;
-        m_pinUpdateRequired = false;
-        m_pinRedraws++;
-    }
+    public void Update() { m_pinUpdateRequired = false; }
 
     public bool IsPinVisible(PinData pin) => m_mode != MapMode.None && m_visibleIconTypes[(int)pin.m_type];
 

@@ -34,17 +34,10 @@ namespace UnityEngine
             obj.m_destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            Transform source = original is Component c ? c.transform : (original as GameObject)?.transform;
-            return source == null ? Copy(original) : Instantiate(original, source.position, source.rotation);
-        }
-
         // Clones the whole hierarchy, points references inside it at the copies, then wakes it.
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            GameObject source = original is Component c ? c.gameObject : original as GameObject;
-            if (source == null) return Copy(original);
+            GameObject source = original is Component c ? c.gameObject : (GameObject)(Object)original;
             var map = new Dictionary<Object, Object>();
             GameObject copy = source.CopyTree(null, map);
             copy.name = source.name + "(Clone)";
@@ -54,8 +47,6 @@ namespace UnityEngine
             copy.Wake();
             return (T)map[original];
         }
-
-        private static T Copy<T>(T original) where T : Object => original is Material m ? (T)(Object)new Material(m) : original;
 
         private static void Remap(Object target, Dictionary<Object, Object> map)
         {
@@ -133,7 +124,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -199,7 +189,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public void SendMessage(string methodName, object value = null) => m_gameObject.SendMessage(methodName, value);
 

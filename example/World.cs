@@ -46,7 +46,7 @@ namespace VikingsPortals
         public static void Stop()
         {
             ZNet.instance.Shutdown();
-            UnityEngine.Object.Destroy(Root);
+            Frame.UnloadScene();
             Frame.Step();
         }
 

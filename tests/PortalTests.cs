@@ -125,6 +125,11 @@ namespace VikingsPortals.Tests
             World.Enter(Player, a);
             Assert.Equal(new Vector3(40f, 1f, 1f), Player.transform.position);
             Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
+            // Leaving the world unloads its scene: no portal of it runs on into the next world.
+            Frame.Step();
+            World.Stop();
+            Player = World.Start();
+            Assert.Empty(Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None));
         }
 
         [Fact]

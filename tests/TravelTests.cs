@@ -76,8 +76,10 @@ namespace VikingsPortals.Tests
             Map.m_locationIcons.Add(new Minimap.LocationSpriteData { m_icon = icon });
             Map.AddPin(new Vector3(-40f, 0f, 0f), Icon.Boss, "", false, false).m_icon = icon;
             bool[] types = Map.m_visibleIconTypes;
+            InventoryGui.instance.Show();
             Enter(a);
             Choosing(true);
+            Assert.False(InventoryGui.IsVisible());
             Assert.True(PortalPins.Shown.Values.ToHashSet().SetEquals(new[] { Zdo(a), Zdo(b) }));
             Assert.Equal(3, Map.m_pins.Count);
             Assert.False(types[(int)Icon.Icon0]);

@@ -207,8 +207,6 @@ namespace BepInEx.Configuration
             m_keys = new[] { mainKey }.Concat(modifiers).ToArray();
         }
 
-        public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
-
         public KeyCode MainKey => m_keys == null || m_keys.Length == 0 ? KeyCode.None : m_keys[0];
         public IEnumerable<KeyCode> Modifiers => m_keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
 

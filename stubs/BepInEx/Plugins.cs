@@ -120,6 +120,7 @@ namespace BepInEx.Bootstrap
             if (ManagerObject == null)
             {
                 ManagerObject = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
                 ManagerObject.AddComponent<ThreadingHelper>();
             }
             foreach (Type type in assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && !t.IsAbstract))

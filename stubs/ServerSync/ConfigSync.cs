@@ -1,6 +1,5 @@
 // Stand-in for ServerSync. One process is one peer here, so synced values stay where they are
 // set; the local user is an admin when the network's admin list holds its id.
-using System;
 using BepInEx.Configuration;
 using Splatform;
 
@@ -29,25 +28,11 @@ namespace ServerSync
 
     public class CustomSyncedValue<T>
     {
-        private T m_value;
-
         public CustomSyncedValue(ConfigSync configSync, string identifier, T value = default, int priority = 0)
         {
-            Identifier = identifier;
-            m_value = value;
+            Value = value;
         }
 
-        public string Identifier { get; }
-        public event Action ValueChanged;
-
-        public T Value
-        {
-            get => m_value;
-            set
-            {
-                m_value = value;
-                ValueChanged?.Invoke();
-            }
-        }
+        public T Value { get; set; }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's object model: objects with Unity's null for destroyed ones,
 // GameObjects, components, transforms and behaviours, Instantiate of whole hierarchies, and a
-// frame step (Frame.Step, called by the host) that runs Start, Update and coroutines.
+// frame step (Frame.Step, called by the host) that runs Start, Update and coroutines, and the
+// scene unload (Frame.UnloadScene) that ends a world.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,6 +34,8 @@ namespace UnityEngine
             else if (obj is Component component) component.Detach();
             obj.m_destroyed = true;
         }
+
+        public static void DontDestroyOnLoad(Object target) => (target is Component c ? c.gameObject : (GameObject)target).m_keepOnLoad = true;
 
         // Clones the whole hierarchy, points references inside it at the copies, then wakes it.
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -86,6 +89,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> s_all = new List<GameObject>();
         internal readonly List<Component> m_components = new List<Component>();
+        internal bool m_keepOnLoad;
 
         public GameObject(string name = "New Game Object")
         {
@@ -218,8 +222,6 @@ namespace UnityEngine
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
 
-        public Vector3 forward => rotation * Vector3.forward;
-
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             Vector3 worldPosition = position;
@@ -252,7 +254,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
     }
 
@@ -357,6 +358,14 @@ namespace UnityEngine
             foreach (MonoBehaviour behaviour in live)
                 if (behaviour.Runs) Object.Call(behaviour, "Update");
             foreach (MonoBehaviour behaviour in live) behaviour.StepRoutines();
+        }
+
+        // Stand-in-only: the host leaving a world unloads its scene, as the game does; every root
+        // object but those kept with DontDestroyOnLoad goes with it.
+        public static void UnloadScene()
+        {
+            foreach (GameObject root in GameObject.s_all.Where(go => go.transform.parent == null && !go.m_keepOnLoad).ToArray())
+                Object.Destroy(root);
         }
     }
 }

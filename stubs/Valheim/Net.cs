@@ -252,7 +252,6 @@ public class ZDOMan
 public struct CrossNetworkUserInfo
 {
     public PlatformUserID m_id;
-    public string m_displayName;
 }
 
 public class ZNet : MonoBehaviour
@@ -262,7 +261,6 @@ public class ZNet : MonoBehaviour
     public static bool m_isServer = true;
     public List<string> m_adminList = new List<string>();
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
-    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     public struct PlayerInfo
     {
@@ -284,14 +282,12 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnNewConnection(ZNetPeer peer)
     {
-        m_peers.Add(peer);
         peer.m_rpc.Register<ZPackage>("PeerInfo", (rpc, pkg) => ZDOMan.instance.AddPeer(peer));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown(bool save = true)
     {
-        m_peers.Clear();
         ZDOMan.instance?.ShutDown();
     }
 

@@ -64,7 +64,6 @@ public class Inventory
     private readonly List<(string name, bool teleportable)> m_items = new List<(string, bool)>();
 
     public void AddItem(string name, bool teleportable) => m_items.Add((name, teleportable));
-    public void RemoveAll() => m_items.Clear();
     public bool IsTeleportable() => m_items.All(item => item.teleportable);
 }
 

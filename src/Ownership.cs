@@ -47,21 +47,37 @@ namespace VikingsPortals
             return GuildBridge.PlayerGuildId(source, ownerId, ownerName);
         }
 
-        // Every peer's client can request any mode, so nothing but the validation and the guild check below guards the marks.
-        public static void ApplyMode(ZNetView nview, int mode, int guildId, int guildSource)
+        // Any peer's client can send this RPC, so the view owner checks the sender's own right to change the mode
+        // and that the guild sent is the portal owner's guild under that source.
+        public static void ApplyMode(ZNetView nview, long sender, int mode, int guildId, int guildSource)
         {
             if (nview == null || !nview.IsValid() || !nview.IsOwner()) return;
             if (!ModeRules.IsValid(mode)) return;
 
             ZDO zdo = nview.GetZDO();
             if (zdo == null) return;
-            bool guildAccepted = mode == (int)PortalMode.Guild && guildId != 0 && guildSource != 0;
+            PortalFacts facts = PortalRecord.Facts(zdo);
+            if (!AccessRules.CanChangeMode(facts, Sender(sender))) return;
+            bool guildAccepted = mode == (int)PortalMode.Guild && guildId != 0 && guildSource != 0
+                && guildId == OwnerGuildId(guildSource, facts.OwnerId, PortalRecord.OwnerName(zdo));
 
             if (mode == (int)PortalMode.Guild && !guildAccepted) return;
 
             zdo.Set(PortalRecord.ModeKey, mode);
             zdo.Set(PortalRecord.GuildIdKey, guildAccepted ? guildId : 0);
             zdo.Set(PortalRecord.GuildSourceKey, guildAccepted ? guildSource : 0);
+        }
+
+        // The local session is the local player; any other sender is the player whose character it made.
+        private static ViewerFacts Sender(long sender)
+        {
+            if (sender == ZDOMan.GetSessionID()) return PortalRecord.LocalViewer();
+            foreach (ZNet.PlayerInfo info in ZNet.instance.GetPlayerList())
+            {
+                string id = info.m_userInfo.m_id.ToString();
+                if (info.m_characterID.UserID == sender) return new ViewerFacts(id, ZNet.instance.m_adminList.Contains(id));
+            }
+            return new ViewerFacts("", false);
         }
     }
 
@@ -104,7 +120,7 @@ namespace VikingsPortals
         {
             ZNetView nview = ___m_nview;
             if (nview == null || nview.GetZDO() == null || !PortalRecord.IsManaged(__instance)) return;
-            nview.Register<int, int, int>(PortalOwnership.SetModeRpc, (_, mode, guildId, guildSource) => PortalOwnership.ApplyMode(nview, mode, guildId, guildSource));
+            nview.Register<int, int, int>(PortalOwnership.SetModeRpc, (sender, mode, guildId, guildSource) => PortalOwnership.ApplyMode(nview, sender, mode, guildId, guildSource));
         }
     }
 

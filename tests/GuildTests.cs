@@ -127,6 +127,9 @@ namespace VikingsPortals.Tests
             AddGuild(7, "Wolves", Me, Him);
             TeleportWorld p = Place(5f, 5f);
             Assert.Equal(Mode(Guild, 7, SourceGuilds), Marks(p));
+            // A guild that is not the owner's is refused, even from the owner's own client.
+            p.GetComponent<ZNetView>().InvokeRPC(PortalOwnership.SetModeRpc, (int)Guild, 8, SourceGuilds);
+            Assert.Equal(Mode(Guild, 7, SourceGuilds), Marks(p));
             Mark(p, Guild, 7, SourceGuilds);
             Assert.Contains("Guild: Wolves", p.GetHoverText());
             Assert.True(Uses(p));

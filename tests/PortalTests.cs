@@ -77,6 +77,21 @@ namespace VikingsPortals.Tests
         }
 
         [Fact]
+        public void ModeRpc_FromPeer_AppliedOnlyForOwnerOrAdmin()
+        {
+            TeleportWorld portal = Place(5f, 5f);
+            var peer = new ZNetPeer(2);
+            ZDOMan.instance.AddPeer(peer);
+            ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_characterID = new ZDOID(2, 1), m_userInfo = new CrossNetworkUserInfo { m_id = new Splatform.PlatformUserID("Steam", "2") } });
+            void Send() => peer.m_rpc.Receive("RoutedRPC", Zdo(portal).m_uid, PortalOwnership.SetModeRpc, new object[] { (int)PortalMode.Public, 0, 0 });
+            Send();
+            Assert.Equal(PortalMode.Private, Mode(portal));
+            ZNet.instance.m_adminList.Add("Steam_2");
+            Send();
+            Assert.Equal(PortalMode.Public, Mode(portal));
+        }
+
+        [Fact]
         public void Rename_LimitIsNameMaxLength_VanillaLimitForUnmanaged()
         {
             Set(P.PortalNameMaxLength, 20);
@@ -143,6 +158,9 @@ namespace VikingsPortals.Tests
             var messages = MessageHud.instance.m_messages;
             Assert.True(Toggle(portal));
             Assert.Equal(Protected, LastMessage);
+            Assert.Equal(PortalMode.Private, Mode(portal));
+            // A stranger's client that sends the mode RPC itself is refused by the view owner too.
+            portal.GetComponent<ZNetView>().InvokeRPC(PortalOwnership.SetModeRpc, (int)PortalMode.Public, 0, 0);
             Assert.Equal(PortalMode.Private, Mode(portal));
             Assert.True(portal.Interact(Player, false, false));
             Assert.False(TextInput.IsVisible());

@@ -1,6 +1,7 @@
 // Stand-in for the game's network layer in one process: ZDOs with revisions, the ZDO manager
 // with its peers and ZDOData packages, packages of real bytes, named RPC handlers, the network
-// (server or client as the host says, players, admins) and network views.
+// (server or client as the host says, players, admins) and network views, whose RPCs routed from
+// a peer name that peer as their sender.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -113,6 +114,7 @@ public class ZRpc
     public ZRpc m_remote;
 
     public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name] = f;
+    public void Register<T1, T2, T3>(string name, Action<ZRpc, T1, T2, T3> f) => m_functions[name] = f;
 
     public void Invoke(string method, params object[] parameters) => m_remote?.Receive(method, parameters);
 
@@ -172,6 +174,9 @@ public class ZDOMan
     {
         m_peers.Add(netPeer);
         netPeer.m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData);
+        // A routed RPC from the peer runs on the view of its ZDO, with the peer as its sender.
+        netPeer.m_rpc.Register<ZDOID, string, object[]>("RoutedRPC", (rpc, id, method, parameters) =>
+            UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).FirstOrDefault(v => v.GetZDO()?.m_uid == id)?.HandleRoutedRPC(netPeer.m_uid, method, parameters));
     }
 
     public void ForceSendZDO(ZDOID id)
@@ -265,6 +270,7 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
+        public ZDOID m_characterID;
         public CrossNetworkUserInfo m_userInfo;
     }
 
@@ -326,7 +332,12 @@ public class ZNetView : MonoBehaviour
             ZDOMan.instance.m_peers.Find(p => p.m_uid == m_zdo.GetOwner())?.m_rpc.Invoke("RoutedRPC", m_zdo.m_uid, method, parameters);
             return;
         }
+        HandleRoutedRPC(ZDOMan.GetSessionID(), method, parameters);
+    }
+
+    internal void HandleRoutedRPC(long sender, string method, object[] parameters)
+    {
         if (m_functions != null && m_functions.TryGetValue(method, out Delegate f))
-            f.DynamicInvoke(new object[] { ZDOMan.GetSessionID() }.Concat(parameters).ToArray());
+            f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray());
     }
 }

@@ -74,8 +74,9 @@ namespace VikingsPortals
             if (sender == ZDOMan.GetSessionID()) return PortalRecord.LocalViewer();
             foreach (ZNet.PlayerInfo info in ZNet.instance.GetPlayerList())
             {
+                if (info.m_characterID.UserID != sender) continue;
                 string id = info.m_userInfo.m_id.ToString();
-                if (info.m_characterID.UserID == sender) return new ViewerFacts(id, ZNet.instance.m_adminList.Contains(id));
+                return new ViewerFacts(id, ZNet.instance.m_adminList.Contains(id));
             }
             return new ViewerFacts("", false);
         }

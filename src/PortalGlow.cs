@@ -51,7 +51,7 @@ internal static class TeleportWorld_Awake_Glow
         // refresh coroutine is left running.
         if (!portalGlow.Setup(__instance, nview))
         {
-            global::UnityEngine.Object.Destroy(portalGlow);
+            Object.Destroy(portalGlow);
         }
     }
 }
@@ -60,7 +60,7 @@ internal class PortalGlow : MonoBehaviour
 {
     // Colour properties a material may carry its tint in; a material that
     // has none of them is left alone.
-    private static readonly string[] ColorProperties = new string[3] { "_EmissionColor", "_Color", "_TintColor" };
+    private static readonly string[] ColorProperties = { "_EmissionColor", "_Color", "_TintColor" };
 
     private const float RefreshInterval = 0.5f;
 
@@ -106,11 +106,11 @@ internal class PortalGlow : MonoBehaviour
     {
         return mode switch
         {
-            PortalMode.Private => VikingsPortalsPlugin.GlowPrivate, 
-            PortalMode.Group => VikingsPortalsPlugin.GlowGroup, 
-            PortalMode.Guild => VikingsPortalsPlugin.GlowGuild, 
-            PortalMode.Admin => VikingsPortalsPlugin.GlowAdmin, 
-            _ => VikingsPortalsPlugin.GlowPublic, 
+            PortalMode.Private => VikingsPortalsPlugin.GlowPrivate,
+            PortalMode.Group => VikingsPortalsPlugin.GlowGroup,
+            PortalMode.Guild => VikingsPortalsPlugin.GlowGuild,
+            PortalMode.Admin => VikingsPortalsPlugin.GlowAdmin,
+            _ => VikingsPortalsPlugin.GlowPublic,
         };
     }
 
@@ -142,8 +142,7 @@ internal class PortalGlow : MonoBehaviour
         HashSet<Renderer> seenRenderers = new HashSet<Renderer>();
         foreach (Transform root in roots)
         {
-            ParticleSystem[] particleSystems = root.GetComponentsInChildren<ParticleSystem>(true);
-            foreach (ParticleSystem system in particleSystems)
+            foreach (ParticleSystem system in root.GetComponentsInChildren<ParticleSystem>(true))
             {
                 // The two roots may overlap, so each system, light and renderer is recorded once
                 // only.
@@ -176,8 +175,7 @@ internal class PortalGlow : MonoBehaviour
                 });
             }
 
-            Light[] lights = root.GetComponentsInChildren<Light>(true);
-            foreach (Light light in lights)
+            foreach (Light light in root.GetComponentsInChildren<Light>(true))
             {
                 if (seenLights.Add(light))
                 {
@@ -189,8 +187,7 @@ internal class PortalGlow : MonoBehaviour
                 }
             }
 
-            Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
-            foreach (Renderer renderer in renderers)
+            foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
             {
                 if (seenRenderers.Add(renderer))
                 {
@@ -211,16 +208,14 @@ internal class PortalGlow : MonoBehaviour
         // The shared materials are checked first so a renderer with nothing to tint does not get
         // its own material copies.
         bool tintable = false;
-        Material[] sharedMaterials = renderer.sharedMaterials;
-        foreach (Material shared in sharedMaterials)
+        foreach (Material shared in renderer.sharedMaterials)
         {
             if (shared == null)
             {
                 continue;
             }
 
-            string[] colorProperties = ColorProperties;
-            foreach (string property in colorProperties)
+            foreach (string property in ColorProperties)
             {
                 if (Tintable(shared, property))
                 {
@@ -236,8 +231,7 @@ internal class PortalGlow : MonoBehaviour
 
         // Reading materials gives this renderer its own copies, so tinting one portal does not
         // recolour every portal sharing the asset.
-        Material[] materials = renderer.materials;
-        foreach (Material material in materials)
+        foreach (Material material in renderer.materials)
         {
             if (material == null)
             {
@@ -246,8 +240,7 @@ internal class PortalGlow : MonoBehaviour
 
             // The copies are owned here and destroyed in OnDestroy.
             _instanced.Add(material);
-            string[] colorProperties2 = ColorProperties;
-            foreach (string property in colorProperties2)
+            foreach (string property in ColorProperties)
             {
                 if (Tintable(material, property))
                 {
@@ -279,7 +272,7 @@ internal class PortalGlow : MonoBehaviour
             return false;
         }
 
-        if (property == "_EmissionColor")
+        if (property == EmissionProperty)
         {
             return true;
         }
@@ -287,7 +280,7 @@ internal class PortalGlow : MonoBehaviour
         float low = Mathf.Min(color.r, Mathf.Min(color.g, color.b));
         // Saturation is the spread of channels over the peak: (0.8, 0.4, 0.4) gives 0.5 and is
         // tinted, while (0.8, 0.7, 0.7) gives 0.125 and is kept.
-        return (peak - low) / peak > 0.25f;
+        return (peak - low) / peak > SaturationLimit;
     }
 
     private void Start()
@@ -321,7 +314,7 @@ internal class PortalGlow : MonoBehaviour
         string colorText = ColorEntry(mode).Value ?? "";
         // Applies only on the first pass or when the mode or its configured text changes, so an
         // unchanged portal is not rewritten every half second.
-        if (!_applied || mode != _lastMode || !(colorText == _lastColor))
+        if (!_applied || mode != _lastMode || colorText != _lastColor)
         {
             _applied = true;
             _lastMode = mode;
@@ -375,7 +368,7 @@ internal class PortalGlow : MonoBehaviour
 
         foreach (LightEntry light in _lights)
         {
-            if (!(light.Light == null))
+            if (light.Light != null)
             {
                 // Lights take the chosen colour at full strength; the light's own intensity is
                 // left unchanged.
@@ -385,7 +378,7 @@ internal class PortalGlow : MonoBehaviour
 
         foreach (EmissionEntry emission in _emissions)
         {
-            if (!(emission.Material == null))
+            if (emission.Material != null)
             {
                 // Each material colour keeps its own peak brightness, recorded in Setup, so an HDR
                 // emission stays as bright as before.
@@ -402,14 +395,14 @@ internal class PortalGlow : MonoBehaviour
         // would give plain gradient mode.
         return original.mode switch
         {
-            ParticleSystemGradientMode.TwoColors => new ParticleSystem.MinMaxGradient(WithAlpha(color, original.colorMin.a), WithAlpha(color, original.colorMax.a)), 
-            ParticleSystemGradientMode.Gradient => new ParticleSystem.MinMaxGradient(TintGradient(original.gradient, color)), 
-            ParticleSystemGradientMode.TwoGradients => new ParticleSystem.MinMaxGradient(TintGradient(original.gradientMin, color), TintGradient(original.gradientMax, color)), 
+            ParticleSystemGradientMode.TwoColors => new ParticleSystem.MinMaxGradient(WithAlpha(color, original.colorMin.a), WithAlpha(color, original.colorMax.a)),
+            ParticleSystemGradientMode.Gradient => new ParticleSystem.MinMaxGradient(TintGradient(original.gradient, color)),
+            ParticleSystemGradientMode.TwoGradients => new ParticleSystem.MinMaxGradient(TintGradient(original.gradientMin, color), TintGradient(original.gradientMax, color)),
             ParticleSystemGradientMode.RandomColor => new ParticleSystem.MinMaxGradient(TintGradient(original.gradient, color))
             {
                 mode = ParticleSystemGradientMode.RandomColor
-            }, 
-            _ => new ParticleSystem.MinMaxGradient(WithAlpha(color, original.color.a)), 
+            },
+            _ => new ParticleSystem.MinMaxGradient(WithAlpha(color, original.color.a)),
         };
     }
 
@@ -418,14 +411,14 @@ internal class PortalGlow : MonoBehaviour
     {
         return original.mode switch
         {
-            ParticleSystemGradientMode.TwoColors => new ParticleSystem.MinMaxGradient(KeepIntensity(original.colorMin, color), KeepIntensity(original.colorMax, color)), 
-            ParticleSystemGradientMode.Gradient => new ParticleSystem.MinMaxGradient(KeepGradient(original.gradient, color)), 
-            ParticleSystemGradientMode.TwoGradients => new ParticleSystem.MinMaxGradient(KeepGradient(original.gradientMin, color), KeepGradient(original.gradientMax, color)), 
+            ParticleSystemGradientMode.TwoColors => new ParticleSystem.MinMaxGradient(KeepIntensity(original.colorMin, color), KeepIntensity(original.colorMax, color)),
+            ParticleSystemGradientMode.Gradient => new ParticleSystem.MinMaxGradient(KeepGradient(original.gradient, color)),
+            ParticleSystemGradientMode.TwoGradients => new ParticleSystem.MinMaxGradient(KeepGradient(original.gradientMin, color), KeepGradient(original.gradientMax, color)),
             ParticleSystemGradientMode.RandomColor => new ParticleSystem.MinMaxGradient(KeepGradient(original.gradient, color))
             {
                 mode = ParticleSystemGradientMode.RandomColor
-            }, 
-            _ => new ParticleSystem.MinMaxGradient(KeepIntensity(original.color, color)), 
+            },
+            _ => new ParticleSystem.MinMaxGradient(KeepIntensity(original.color, color)),
         };
     }
 
@@ -441,11 +434,11 @@ internal class PortalGlow : MonoBehaviour
         GradientColorKey[] colorKeys = original.colorKeys;
         for (int i = 0; i < colorKeys.Length; i++)
         {
-            GradientColorKey gradientColorKey = colorKeys[i];
-            gradientColorKey.color = KeepIntensity(gradientColorKey.color, color);
+            GradientColorKey key = colorKeys[i];
+            key.color = KeepIntensity(key.color, color);
             // GradientColorKey is a struct, so the changed copy has to be written back into the
             // array.
-            colorKeys[i] = gradientColorKey;
+            colorKeys[i] = key;
         }
 
         Gradient gradient = new Gradient
@@ -467,8 +460,8 @@ internal class PortalGlow : MonoBehaviour
         }
 
         float low = Mathf.Min(original.r, Mathf.Min(original.g, original.b));
-        // Uses the same 0.25 saturation limit as Tintable.
-        if ((peak - low) / peak <= 0.25f)
+        // Uses the same saturation limit as Tintable.
+        if ((peak - low) / peak <= SaturationLimit)
         {
             return original;
         }
@@ -484,13 +477,13 @@ internal class PortalGlow : MonoBehaviour
     {
         Gradient gradient = new Gradient();
         // Without a source gradient the ramp is fully opaque from start to end.
-        GradientAlphaKey[] alphaKeys = ((original != null) ? original.alphaKeys : new GradientAlphaKey[2]
+        GradientAlphaKey[] alphaKeys = original != null ? original.alphaKeys : new[]
         {
             new GradientAlphaKey(1f, 0f),
             new GradientAlphaKey(1f, 1f)
-        });
+        };
         Color opaque = new Color(color.r, color.g, color.b, 1f);
-        gradient.SetKeys(new GradientColorKey[2]
+        gradient.SetKeys(new[]
         {
             new GradientColorKey(opaque, 0f),
             new GradientColorKey(opaque, 1f)
@@ -515,14 +508,14 @@ internal class PortalGlow : MonoBehaviour
         switch (original.mode)
         {
             case ParticleSystemGradientMode.TwoColors:
-                return MaxChannel(original.colorMin) < 0.15f && MaxChannel(original.colorMax) < 0.15f;
+                return MaxChannel(original.colorMin) < NearBlackLimit && MaxChannel(original.colorMax) < NearBlackLimit;
             case ParticleSystemGradientMode.Gradient:
             case ParticleSystemGradientMode.RandomColor:
                 return GradientNearBlack(original.gradient);
             case ParticleSystemGradientMode.TwoGradients:
                 return GradientNearBlack(original.gradientMin) && GradientNearBlack(original.gradientMax);
             default:
-                return MaxChannel(original.color) < 0.15f;
+                return MaxChannel(original.color) < NearBlackLimit;
         }
     }
 
@@ -537,7 +530,7 @@ internal class PortalGlow : MonoBehaviour
         GradientColorKey[] colorKeys = gradient.colorKeys;
         for (int i = 0; i < colorKeys.Length; i++)
         {
-            if (MaxChannel(colorKeys[i].color) >= 0.15f)
+            if (MaxChannel(colorKeys[i].color) >= NearBlackLimit)
             {
                 return false;
             }
@@ -555,11 +548,11 @@ internal class PortalGlow : MonoBehaviour
     {
         // Only the per-renderer copies made in CollectEmission are destroyed; shared assets are
         // never touched.
-        foreach (Material item in _instanced)
+        foreach (Material material in _instanced)
         {
-            if (item != null)
+            if (material != null)
             {
-                Object.Destroy(item);
+                Object.Destroy(material);
             }
         }
 

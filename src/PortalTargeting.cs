@@ -35,17 +35,17 @@ internal static class PortalTargeting
             return;
         }
 
-        Piece component = portal.GetComponent<Piece>();
-        if (component == null)
+        Piece piece = portal.GetComponent<Piece>();
+        if (piece == null)
         {
             return;
         }
 
         if (PortalProtection.Enabled() && PortalRecord.IsManaged(portal))
         {
-            component.m_primaryTarget = false;
-            component.m_randomTarget = false;
-            component.m_targetNonPlayerBuilt = false;
+            piece.m_primaryTarget = false;
+            piece.m_randomTarget = false;
+            piece.m_targetNonPlayerBuilt = false;
         }
         else
         {
@@ -57,32 +57,32 @@ internal static class PortalTargeting
                 return;
             }
 
-            component.m_primaryTarget = original.m_primaryTarget;
-            component.m_randomTarget = original.m_randomTarget;
-            component.m_targetNonPlayerBuilt = original.m_targetNonPlayerBuilt;
+            piece.m_primaryTarget = original.m_primaryTarget;
+            piece.m_randomTarget = original.m_randomTarget;
+            piece.m_targetNonPlayerBuilt = original.m_targetNonPlayerBuilt;
         }
     }
 
     public static void ApplyAll()
     {
-        // Refreshes every loaded portal, including inactive ones are not covered since this search
-        // finds only active objects by default.
-        foreach (TeleportWorld item in global::UnityEngine.Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None))
+        // Refreshes every loaded portal; inactive ones are not covered, since this search finds
+        // only active objects by default.
+        foreach (TeleportWorld portal in Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None))
         {
-            Apply(item);
+            Apply(portal);
         }
     }
 
     private static Piece? Original(TeleportWorld portal)
     {
-        ZNetScene instance = ZNetScene.instance;
-        if (instance == null)
+        ZNetScene scene = ZNetScene.instance;
+        if (scene == null)
         {
             return null;
         }
 
-        GameObject prefab = instance.GetPrefab(PortalRecord.PrefabHash(portal));
-        if (!(prefab != null))
+        GameObject prefab = scene.GetPrefab(PortalRecord.PrefabHash(portal));
+        if (prefab == null)
         {
             return null;
         }

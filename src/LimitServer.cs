@@ -185,7 +185,7 @@ namespace VikingsPortals
             {
                 // Owners are counted by the stored owner ID text; portals with no owner count only
                 // toward the world total.
-                string owner = zdo.GetString("VPortals_OwnerId", "");
+                string owner = zdo.GetString(PortalRecord.OwnerIdKey, "");
                 if (owner.Length == 0) continue;
                 counts.TryGetValue(owner, out int existing);
                 counts[owner] = existing + 1;

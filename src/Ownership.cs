@@ -38,7 +38,7 @@ namespace VikingsPortals
         // The local player's own guild is asked first, any other owner is looked up by id and name.
         public static int OwnerGuildId(int source, string ownerId, string ownerName)
         {
-            if (source == 0 || string.IsNullOrEmpty(ownerId)) return 0;
+            if (source == GuildBridge.SourceNone || string.IsNullOrEmpty(ownerId)) return 0;
             if (string.Equals(ownerId, Identity.Local, System.StringComparison.Ordinal))
             {
                 int own = GuildBridge.OwnGuildId(source);
@@ -58,14 +58,14 @@ namespace VikingsPortals
             if (zdo == null) return;
             PortalFacts facts = PortalRecord.Facts(zdo);
             if (!AccessRules.CanChangeMode(facts, Sender(sender))) return;
-            bool guildAccepted = mode == (int)PortalMode.Guild && guildId != 0 && guildSource != 0
+            bool guildAccepted = mode == (int)PortalMode.Guild && guildId != 0 && guildSource != GuildBridge.SourceNone
                 && guildId == OwnerGuildId(guildSource, facts.OwnerId, PortalRecord.OwnerName(zdo));
 
             if (mode == (int)PortalMode.Guild && !guildAccepted) return;
 
             zdo.Set(PortalRecord.ModeKey, mode);
             zdo.Set(PortalRecord.GuildIdKey, guildAccepted ? guildId : 0);
-            zdo.Set(PortalRecord.GuildSourceKey, guildAccepted ? guildSource : 0);
+            zdo.Set(PortalRecord.GuildSourceKey, guildAccepted ? guildSource : GuildBridge.SourceNone);
         }
 
         // The local session is the local player; any other sender is the player whose character it made.
@@ -96,7 +96,7 @@ namespace VikingsPortals
             if (zdo == null || !string.IsNullOrEmpty(zdo.GetString(PortalRecord.OwnerIdKey, ""))) return;
 
             int source = GuildBridge.ActiveSource();
-            int ownGuild = source == 0 ? 0 : GuildBridge.OwnGuildId(source);
+            int ownGuild = source == GuildBridge.SourceNone ? 0 : GuildBridge.OwnGuildId(source);
             PortalMode mode = PortalMode.Public;
             if (VikingsPortalsPlugin.ModeSystemEnabled.Value)
             {
@@ -109,7 +109,7 @@ namespace VikingsPortals
             zdo.Set(PortalRecord.OwnerNameKey, player.GetPlayerName());
             zdo.Set(PortalRecord.ModeKey, (int)mode);
             zdo.Set(PortalRecord.GuildIdKey, guildAccepted ? ownGuild : 0);
-            zdo.Set(PortalRecord.GuildSourceKey, guildAccepted ? source : 0);
+            zdo.Set(PortalRecord.GuildSourceKey, guildAccepted ? source : GuildBridge.SourceNone);
         }
     }
 
@@ -157,7 +157,7 @@ namespace VikingsPortals
 
             // The owner of the portal view applies the new mode.
             bool guildMode = next == PortalMode.Guild;
-            ___m_nview.InvokeRPC(PortalOwnership.SetModeRpc, (int)next, guildMode ? ownGuild : 0, guildMode ? source : 0);
+            ___m_nview.InvokeRPC(PortalOwnership.SetModeRpc, (int)next, guildMode ? ownGuild : 0, guildMode ? source : GuildBridge.SourceNone);
             return false;
         }
     }

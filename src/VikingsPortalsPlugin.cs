@@ -42,10 +42,8 @@ namespace VikingsPortals
         public static ConfigEntry<string> GlowPublic, GlowPrivate, GlowGroup, GlowGuild, GlowAdmin;
 
         public static ConfigSync Sync;
-        // config
         private static ConfigEntry<bool> _lockConfiguration;
 
-        // config
         private void Configure()
         {
             PortalVanillaOnly = Cfg("01 - General", "PortalVanillaOnly", false, "Makes every portal behave like a vanilla portal.");
@@ -92,7 +90,6 @@ namespace VikingsPortals
         {
             Log = Logger;
             LocalizationManager.Localizer.Load();
-            // config
             bool saveOnSet = Config.SaveOnConfigSet;
             Config.SaveOnConfigSet = false;
             try
@@ -129,7 +126,6 @@ namespace VikingsPortals
             _reloadScheduled = false;
         }
 
-        // config
         private void SetupServerSync()
         {
             Sync = new ConfigSync(Info.Metadata.GUID)
@@ -146,7 +142,7 @@ namespace VikingsPortals
 
         private ConfigEntry<T> BindConfig<T>(string group, string name, T value, ConfigDescription description, bool synchronizedSetting = true)
         {
-            var cfgDescription = new ConfigDescription(description.Description + (synchronizedSetting ? " [Synced with Server]" : " [Not Synced with Server]"), description.AcceptableValues, (object[])description.Tags);
+            var cfgDescription = new ConfigDescription(description.Description + (synchronizedSetting ? " [Synced with Server]" : " [Not Synced with Server]"), description.AcceptableValues, description.Tags);
             ConfigEntry<T> configEntry = Config.Bind(group, name, value, cfgDescription);
             Sync.AddConfigEntry(configEntry).SynchronizedConfig = synchronizedSetting;
             return configEntry;
@@ -155,7 +151,6 @@ namespace VikingsPortals
         private ConfigEntry<T> Cfg<T>(string group, string name, T value, string description, bool synced = true)
             => BindConfig(group, name, value, new ConfigDescription(description), synced);
 
-        // config
         #region ConfigReload
 
         // Changed files are reloaded on a server or while no world is running; a connected client leaves its values to the sync.

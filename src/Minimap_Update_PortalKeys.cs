@@ -23,11 +23,11 @@ namespace VikingsPortals
 
             // With the minimap option on, the key works in any visible map mode; otherwise only on
             // the large map.
-            bool large = VikingsPortalsPlugin.MapPinsOnMinimap.Value
+            bool shownMap = VikingsPortalsPlugin.MapPinsOnMinimap.Value
                 ? __instance.m_mode != Minimap.MapMode.None
                 : __instance.m_mode == Minimap.MapMode.Large;
 
-            if (large && PortalPins.KeyDown() && PortalPins.TakesInput())
+            if (shownMap && PortalPins.KeyDown() && PortalPins.TakesInput())
                 PortalPins.ToggleVisible();
         }
     }

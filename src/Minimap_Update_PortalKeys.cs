@@ -23,11 +23,7 @@ namespace VikingsPortals
 
             // With the minimap option on, the key works in any visible map mode; otherwise only on
             // the large map.
-            bool shownMap = VikingsPortalsPlugin.MapPinsOnMinimap.Value
-                ? __instance.m_mode != Minimap.MapMode.None
-                : __instance.m_mode == Minimap.MapMode.Large;
-
-            if (shownMap && PortalPins.KeyDown() && PortalPins.TakesInput())
+            if (PortalPins.OnShownMap(__instance) && PortalPins.KeyDown() && PortalPins.TakesInput())
                 PortalPins.ToggleVisible();
         }
     }

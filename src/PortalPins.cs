@@ -37,16 +37,15 @@ namespace VikingsPortals
         {
             IconTypes = iconTypes;
             AllPins = pins;
-            bool wanted = PortalSelection.Active || (Visible && OnShownMap());
+            bool wanted = PortalSelection.Active || (Visible && OnShownMap(Minimap.instance));
             if (wanted == _onMap) return;
             if (wanted) Refresh();
             else Clear();
         }
 
         // Without MapPinsOnMinimap, switched-on pins show only while the large map is open.
-        private static bool OnShownMap()
+        public static bool OnShownMap(Minimap minimap)
         {
-            Minimap minimap = Minimap.instance;
             if (minimap == null) return false;
             return VikingsPortalsPlugin.MapPinsOnMinimap.Value ? minimap.m_mode != Minimap.MapMode.None : minimap.m_mode == Minimap.MapMode.Large;
         }
